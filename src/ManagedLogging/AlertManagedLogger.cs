@@ -59,8 +59,8 @@ namespace ManagedLogging
             // Both values are read before RegistryKey is assigned, so the shared file logger
             // created by FileLogFactoryObject below is built with whatever _regKey held at that
             // time.
-            FileLogManagedLogger.COMMSERVER = IxreTix.OpenKey(GALAXY_REG_ROOT + "\\" + Focus + "\\" + COMMSERVER).GetValue(CSHOSTNAME);
-            FileLogManagedLogger.GXVERSION = IxreTix.OpenKey(GALAXY_REG_ROOT + "\\" + Focus + "\\" + BASE).GetValue(GXVERSIONKEY);
+            FileLogManagedLogger.COMMSERVER = CvRegistry.OpenKey(GALAXY_REG_ROOT + "\\" + Focus + "\\" + COMMSERVER).GetValue(CSHOSTNAME);
+            FileLogManagedLogger.GXVERSION = CvRegistry.OpenKey(GALAXY_REG_ROOT + "\\" + Focus + "\\" + BASE).GetValue(GXVERSIONKEY);
             RegistryKey = GALAXY_REG_ROOT + "\\" + Focus + "\\" + EVENTMANAGERKEY;
 
             // Reading FileLogFactoryObject creates the shared file logger on first use, so this

@@ -531,6 +531,13 @@ namespace ManagedLogging
                 // A second call, or a call before Initialize, does nothing.
                 if (this._initialized == true)
                 {
+                    // The queue drains and flushes while the logger still counts as initialized,
+                    // since its worker drops messages once the level reads 0.
+                    if (taskQueue != null)
+                    {
+                        taskQueue.Dispose();
+                        taskQueue = null;
+                    }
                     loggerObj.Dispose();
                     this._initialized = false;
                 }
@@ -580,7 +587,7 @@ namespace ManagedLogging
             if (loggerObj != null)
             {
                 loggerObj.MaxLogFiles = maxLogFiles;
-                loggerObj.DefaultLogFileSize = maxLogFilesDefault;
+                loggerObj.DefaultMaxLogFiles = maxLogFilesDefault;
 
                 loggerObj.LogFileSize = logFileSize;
                 loggerObj.DefaultLogFileSize = logFileSizeDefault;
@@ -721,7 +728,7 @@ namespace ManagedLogging
         //Overloaded functions: Module specific
         public void LogModuleFunction(string moduleName, string functionName, UInt64 jobId, string formatString, params object[] argList)
         {
-            AddToLog(1, moduleName, "###", jobId, formatString, argList);
+            AddToLog(1, moduleName, functionName, jobId, formatString, argList);
         }
         //Overloaded functions: Module specific
         public void LogModuleFunction(int level, string moduleName, string functionName, UInt64 jobId, string formatString, params object[] argList)

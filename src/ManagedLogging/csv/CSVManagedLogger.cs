@@ -630,7 +630,7 @@ namespace ManagedLogging.csv
         }
 
         /// <summary>
-        /// Renames &lt;logPath&gt;.log to a copy stamped with the UTC time (year_MM_dd_HH_mm_ss),
+        /// Renames the live file &lt;logPath&gt; to &lt;logPath&gt;_&lt;UTC year_MM_dd_HH_mm_ss&gt;.log,
         /// then prunes as CompressLogFiles does.
         /// </summary>
         internal void ReAdjustLogFiles()
@@ -641,9 +641,9 @@ namespace ManagedLogging.csv
 
             // A second rollover within the same second skips the rename, because the stamped name
             // already exists.
-            if (!File.Exists(string.Format("{0}_{1}.log", logPath, fileNameAppender)) && File.Exists(string.Format("{0}.log", logPath)))
+            if (!File.Exists(string.Format("{0}_{1}.log", logPath, fileNameAppender)) && File.Exists(logPath))
             {
-                File.Move(string.Format("{0}.log", logPath), string.Format("{0}_{1}.log", logPath, fileNameAppender));
+                File.Move(logPath, string.Format("{0}_{1}.log", logPath, fileNameAppender));
             }
             if (!UnlimitedLogFiles)
             {
@@ -785,6 +785,11 @@ string exceptionMsg)
         {
             if (!isDisposed)
             {
+                // The queue drains first and outside the lock, since its writes take that lock.
+                if (csvTask != null)
+                {
+                    csvTask.Dispose();
+                }
                 lock (this)
                 {
                     // The stream is disposed only on an explicit Dispose. The queue task is
@@ -793,10 +798,6 @@ string exceptionMsg)
                     {
                         if (fileStream != null)
                             fileStream.Dispose();
-                    }
-                    if (csvTask != null)
-                    {
-                        csvTask.Dispose();
                     }
                     isDisposed = true;
                 }

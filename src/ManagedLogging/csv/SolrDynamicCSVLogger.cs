@@ -189,7 +189,7 @@ namespace ManagedLogging.csv
         /// Exceptions are swallowed so diagnostic logging can never break the calling operation;
         /// calls before a successful Initalize are ignored.
         /// </summary>
-        public void Add(string functionName, object[] objects)
+        public void Add(string functionName, params object[] objects)
         {
             try
             {
