@@ -47,6 +47,7 @@ namespace ManagedLogging.Tests
                 string renFolder = s.InFolder("ren");
                 var gz = new CSVManagedLogger("Tab", gzFolder, 10, 1, 3);
                 var ren = new CSVManagedLogger("Tab", renFolder, 10, 1, 1) { DoCompress = false };
+                var keep = new CSVManagedLogger("Tab", s.InFolder("keep"), 10, 1, 1) { UnlimitedLogFiles = true };
                 gz.WriteHeader(new List<string> { "cell" });
                 ren.WriteHeader(new List<string> { "cell" });
                 try
@@ -56,6 +57,7 @@ namespace ManagedLogging.Tests
                     for (int i = 0; i < 13; i++)
                     {
                         gz.AddLine(big);
+                        keep.AddLine(big);
                     }
                     for (int i = 0; i < 5; i++)
                     {
@@ -73,6 +75,8 @@ namespace ManagedLogging.Tests
                 }
                 gz.Dispose();
                 ren.Dispose();
+                keep.Dispose();
+                Assert.Equal(4, Directory.GetFiles(s.InFolder("keep")).Length);
 
                 string[] gzFiles = Directory.GetFiles(gzFolder).Select(Path.GetFileName).OrderBy(n => n).ToArray();
                 Assert.Equal(3, gzFiles.Length);
@@ -96,10 +100,9 @@ namespace ManagedLogging.Tests
             using (var s = new Setup())
             {
                 // Loggers made for unknown names read the fixed focus Instance001.
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(instanceKey + @"\EventManager"))
-                {
-                    key.SetValue("dEVLOGDIR", s.Folder);
-                }
+                RegistryKey key = Registry.LocalMachine.CreateSubKey(instanceKey + @"\EventManager");
+                key.SetValue("dEVLOGDIR", s.Folder);
+                key.SetValue("Unknown_CSV_DEBUGLEVEL", "2");
                 try
                 {
                     CSVLogUtil util = CSVLogUtil.getInstance();
@@ -113,11 +116,20 @@ namespace ManagedLogging.Tests
                     Assert.Equal("ByFolder", util.getLogger("ByFolder").Application);
                     Assert.True(File.Exists(Path.Combine(s.InFolder("own"), "ByFolder.csv")));
 
-                    Assert.Equal("Unknown", util.getLogger("Unknown").Application);
-                    Assert.True(File.Exists(s.InFolder("Unknown.csv")));
+                    CSVManagedLogger made = util.getLogger("Unknown");
+                    Assert.Equal("Unknown", made.Application);
+                    made.DisableAsync = true;
+                    made.AddLine(new object[] { "level two" }, 2);
+                    made.AddLine(new object[] { "level three" }, 3);
+                    key.SetValue("Unknown_CSV_DEBUGLEVEL", "3");
+                    made.ResetLogParameters();
+                    made.AddLine(new object[] { "level three after reset" }, 3);
+                    made.DisableAsync = false;
+                    Assert.Equal(new[] { "\"level two\"", "\"level three after reset\"" }, File.ReadAllLines(s.InFolder("Unknown.csv")));
                 }
                 finally
                 {
+                    key.Dispose();
                     CSVLogUtil.DisposeInstance();
                     Registry.LocalMachine.DeleteSubKeyTree(instanceKey, false);
                 }

@@ -133,6 +133,31 @@ namespace ManagedLogging.Tests
         }
 
         [Fact]
+        public void PushAllCapturesEveryFunctionWithoutAList()
+        {
+            using (var s = new Setup().Installed().Set(EM, "sDISABLEASYNC", "true").Set(EM, "EnableDynPush", "True")
+                .Set(EM, "PushAll", "True").Set(EM, "WriteToCSV", "True"))
+            {
+                SolrDynamicCSVLogger.IsInitalized = false;
+                SolrDynamicCSVLogger.IsValid = false;
+                try
+                {
+                    var logger = new ManagedLogger { Focus = s.Focus };
+                    logger.Initialize("All");
+                    logger.LogFunction("Any::Run", 0, "any function");
+                    string csv = s.InFolder("SolrDynamicCSVLogger.csv");
+                    Setup.WaitFor(() => File.Exists(csv) && Setup.Read(csv).Contains("\"Any::Run\",\"any function\""));
+                    logger.Deinitialize();
+                }
+                finally
+                {
+                    SolrDynamicCSVLogger.IsValid = false;
+                    SolrDynamicCSVLogger.IsInitalized = true;
+                }
+            }
+        }
+
+        [Fact]
         public void CaptureWithoutFunctionNamesOrSinksLeavesOnlyItsNote()
         {
             using (var noNames = new Setup().Installed().Set(EM, "sDISABLEASYNC", "true").Set(EM, "EnableDynPush", "True").Set(EM, "WriteToCSV", "True"))
