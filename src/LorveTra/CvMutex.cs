@@ -1,4 +1,3 @@
-using System;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
