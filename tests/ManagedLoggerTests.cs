@@ -18,7 +18,11 @@ namespace ManagedLogging.Tests
         {
             using (var s = new Setup().Installed().Set(EM, "Queued_DEBUGLEVEL", "2"))
             {
-                var logger = new ManagedLogger { Focus = s.Focus, JobId = 42 };
+                // Cleared so that Initialize logs both thread-pool lines; the cap asked for is the current one.
+                typeof(ManagedLogger).GetField("_isCLRMaxThreadsSet", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                int workers, io;
+                ThreadPool.GetMaxThreads(out workers, out io);
+                var logger = new ManagedLogger { Focus = s.Focus, JobId = 42, MaxWorkerThreadsForThreadPool = workers };
                 logger.Initialize("Queued");
                 logger.Log(1, "one {0}", "a");
                 logger.Log(2, "two");
@@ -39,6 +43,8 @@ namespace ManagedLogging.Tests
                 Assert.DoesNotContain("three", log);
                 Assert.Contains("### Mod Fn - x", log);
                 Assert.Contains("### Fn2 - Exception Message [boom]", log);
+                Assert.Contains("ManagedLogger::SetCLRThreadPoolMaxThreads - CLR ThreadPool's maxWorkerThreads = [" + workers + "]", log);
+                Assert.Contains("ManagedLogger::SetCLRThreadPoolMaxThreads - Setting CLR ThreadPool's maxWorkerThreads = [" + workers + "]", log);
                 Assert.Equal(0, logger.GetLogLevel);
             }
         }

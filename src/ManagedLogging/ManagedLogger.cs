@@ -299,12 +299,14 @@ namespace ManagedLogging
                 // Buffer size 64 and shared access are fixed in this overload.
                 loggerObj = new FileLogManagedLogger(this._regKey, _logFileName, true, 64, "",useAsync);
 
+                // Set only after every step that can throw succeeded, so a throw leaves
+                // IsInitialized false even when loggerObj was already replaced. Set before the
+                // thread-pool lines are logged, since the queue's worker drops lines while the
+                // level reads 0.
+                this._initialized = true;
+
                 // Runs after loggerObj exists so that its own diagnostic lines reach the log file.
                 SetCLRThreadPoolMaxThreads();
-
-                // Set only after every step succeeded. A throw leaves IsInitialized false even
-                // when loggerObj was already replaced.
-                this._initialized = true;
             }
             catch (Exception e)
             {
@@ -400,9 +402,9 @@ namespace ManagedLogging
 
                 loggerObj.Compress = compress;
 
-                SetCLRThreadPoolMaxThreads();
-
                 this._initialized = true;
+
+                SetCLRThreadPoolMaxThreads();
             }
             catch (Exception ex)
             {
@@ -446,11 +448,11 @@ namespace ManagedLogging
             //No registry settings to be used
             loggerObj.RegistryLogging = false;
             
+            this._initialized = true;
+
             // The registry override below is read only when Focus is set, since the path is built
             // from it.
             SetCLRThreadPoolMaxThreads();            
-
-            this._initialized = true;
         }
 
         private void SetCLRThreadPoolMaxThreads()
