@@ -32,8 +32,15 @@ namespace ManagedLogging.Tests
                     csv.DisableAsync = false;
                 }
                 csv.Dispose();
+                var held = new CSVManagedLogger("Held", s.Folder, 10, 1, 10) { AccessMode = FileShare.None };
+                held.DisableAsync = true;
+                held.AddLine(new object[] { "one writer" });
+                held.AddLine(new object[] { "kept open" });
+                held.DisableAsync = false;
+                held.Dispose();
 
                 Assert.Equal(new[] { "name,note,empty", "plain,\"a,b\",", "queued,\"say \"\"hi\"\"\"," }, File.ReadAllLines(s.InFolder("Tab.csv")));
+                Assert.Equal(new[] { "\"one writer\"", "\"kept open\"" }, File.ReadAllLines(s.InFolder("Held.csv")));
             }
         }
 
@@ -45,6 +52,8 @@ namespace ManagedLogging.Tests
                 object[] big = { new string('x', 300000) };
                 string gzFolder = s.InFolder("gz");
                 string renFolder = s.InFolder("ren");
+                Directory.CreateDirectory(gzFolder);
+                File.WriteAllText(Path.Combine(gzFolder, "TabOther.csv"), "another logger's");
                 var gz = new CSVManagedLogger("Tab", gzFolder, 10, 1, 3);
                 var ren = new CSVManagedLogger("Tab", renFolder, 10, 1, 1) { DoCompress = false };
                 var keep = new CSVManagedLogger("Tab", s.InFolder("keep"), 10, 1, 1) { UnlimitedLogFiles = true };
@@ -78,7 +87,8 @@ namespace ManagedLogging.Tests
                 keep.Dispose();
                 Assert.Equal(4, Directory.GetFiles(s.InFolder("keep")).Length);
 
-                string[] gzFiles = Directory.GetFiles(gzFolder).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+                Assert.True(File.Exists(Path.Combine(gzFolder, "TabOther.csv")));
+                string[] gzFiles = Directory.GetFiles(gzFolder).Select(Path.GetFileName).Where(n => n != "TabOther.csv").OrderBy(n => n).ToArray();
                 Assert.Equal(3, gzFiles.Length);
                 Assert.Equal("Tab.csv", gzFiles[0]);
                 Assert.All(gzFiles.Skip(1), n => Assert.Matches(@"^Tab_\d+\.csv\.gz$", n));

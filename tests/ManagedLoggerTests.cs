@@ -124,6 +124,7 @@ namespace ManagedLogging.Tests
                 try
                 {
                     logger.Log(2, "echo {0}", "two");
+                    logger.Log(2, "echo {braces}");
                     logger.Log(3, "echo three");
                 }
                 finally
@@ -131,7 +132,7 @@ namespace ManagedLogging.Tests
                     Console.SetOut(console);
                 }
                 logger.Deinitialize();
-                Assert.Equal("echo two" + Environment.NewLine, output.ToString());
+                Assert.Equal("echo two" + Environment.NewLine + "echo {braces}" + Environment.NewLine, output.ToString());
                 Assert.Contains("echo three", Setup.Read(s.InFolder("Echo.log")));
             }
         }
@@ -159,6 +160,17 @@ namespace ManagedLogging.Tests
             }
         }
 
+        /// <summary>
+        /// Writes through the dynamic logger's own file logger, as its subclasses do.
+        /// </summary>
+        class Internal : ManagedLoggerDynamic
+        {
+            public void Write(string message)
+            {
+                LogInternal(1, "###", "###", 0, message);
+            }
+        }
+
         [Fact]
         public void DynamicLoggerWritesUnderTheRegistryFolderOrItsOwnWithAnExtension()
         {
@@ -171,11 +183,19 @@ namespace ManagedLogging.Tests
                 var byFolder = new ManagedLoggerDynamic { Focus = s.Focus };
                 byFolder.Initialize("DynOwn", 2, 1, custom, true, false, "job6");
                 byFolder.Log(1, "in its own folder");
+                var moved = new Internal { Focus = s.Focus };
+                moved.Initialize("DynMove", 2, 1, true, false, "job7");
+                moved.Write("before the move");
+                moved.Initialize("DynMove", 2, 1, true, false, "job8");
+                moved.Write("after the move");
                 byRegistry.Deinitialize();
                 byFolder.Deinitialize();
+                moved.Deinitialize();
 
                 Assert.Contains("in the registry folder", Setup.Read(Path.Combine(s.Folder, "DynReg", "job5", "DynReg.log")));
                 Assert.Contains("in its own folder", Setup.Read(Path.Combine(custom, "DynOwn", "job6", "DynOwn.log")));
+                Assert.DoesNotContain("after the move", Setup.Read(Path.Combine(s.Folder, "DynMove", "job7", "DynMove.log")));
+                Assert.Contains("after the move", Setup.Read(Path.Combine(s.Folder, "DynMove", "job8", "DynMove.log")));
             }
         }
 
@@ -187,7 +207,7 @@ namespace ManagedLogging.Tests
                 // Archives of earlier days, oldest first.
                 for (int day = 1; day <= 3; day++)
                 {
-                    foreach (string old in new[] { "Ren_2020_01_0" + day + "_00_00_00.log", "Gz_" + day + ".log.gz", "Keep_" + day + ".log.gz" })
+                    foreach (string old in new[] { "Ren_2020_01_0" + day + "_00_00_00.log", "Gz_" + day + ".log.gz", "Keep_" + day + ".log.gz", "GzOther_" + day + ".log.gz" })
                     {
                         File.WriteAllText(s.InFolder(old), "old");
                         File.SetLastWriteTime(s.InFolder(old), new DateTime(2020, 1, day));
@@ -201,6 +221,13 @@ namespace ManagedLogging.Tests
                 var keep = new ManagedLogger { Focus = s.Focus };
                 keep.Initialize("Keep", -1, 1, 64, true, true, "", false);
                 string big = new string('x', 600000);
+                // Over the size before the held writer of this unshared logger is opened.
+                File.WriteAllText(s.InFolder("Held.log"), big + big);
+                var held = new ManagedLogger { Focus = s.Focus };
+                held.Initialize("Held", 2, 1, 64, false, false, "", false);
+                held.Log(1, "after rotation");
+                held.Log(1, "and again");
+                held.Deinitialize();
                 foreach (ManagedLogger logger in new[] { ren, gz, keep })
                 {
                     logger.Log(1, big);
@@ -219,7 +246,8 @@ namespace ManagedLogging.Tests
                 Assert.Contains("after rotation", live);
                 Assert.DoesNotContain(big, live);
 
-                string[] gzipped = Directory.GetFiles(s.Folder, "Gz*").Select(Path.GetFileName).OrderBy(n => n).ToArray();
+                Assert.Equal(3, Directory.GetFiles(s.Folder, "GzOther_*").Length);
+                string[] gzipped = Directory.GetFiles(s.Folder, "Gz*").Select(Path.GetFileName).Where(n => !n.StartsWith("GzOther_")).OrderBy(n => n).ToArray();
                 Assert.Equal(2, gzipped.Length);
                 Assert.Equal("Gz.log", gzipped[0]);
                 Assert.Matches(@"^Gz_\d{10,}\.log\.gz$", gzipped[1]);
@@ -230,6 +258,9 @@ namespace ManagedLogging.Tests
                 Assert.Contains("after rotation", Setup.Read(s.InFolder("Gz.log")));
 
                 Assert.Equal(5, Directory.GetFiles(s.Folder, "Keep*").Length);
+                Assert.Single(Directory.GetFiles(s.Folder, "Held_*.log"));
+                Assert.Contains("after rotation", Setup.Read(s.InFolder("Held.log")));
+                Assert.Contains("and again", Setup.Read(s.InFolder("Held.log")));
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using ManagedLogging.task;
 using Xunit;
@@ -49,6 +50,7 @@ namespace ManagedLogging.Tests
                 try
                 {
                     alert.Log(1, "alert one");
+                    alert.Log(1, "alert {braces}");
                     new AlertManagedLogger().LogFunction(2, "Fn", 6, "alert two");
                     alert.Log(3, "alert three");
                     alert.LogException("Fn", new Exception("bad"));
@@ -58,7 +60,7 @@ namespace ManagedLogging.Tests
                     Console.SetOut(console);
                 }
                 Assert.Equal(2, alert.GetLogLevel);
-                Assert.Equal("alert one" + Environment.NewLine + "Exception Message [bad]" + Environment.NewLine, output.ToString());
+                Assert.Equal("alert one" + Environment.NewLine + "alert {braces}" + Environment.NewLine + "Exception Message [bad]" + Environment.NewLine, output.ToString());
                 string log = Setup.Read(s.InFolder("Alert.log"));
                 Assert.Matches(@"Commserver\s+\t: cs1.local\r?\n", log);
                 Assert.Contains("5   ### ### - alert one", log);
@@ -70,6 +72,9 @@ namespace ManagedLogging.Tests
                 alert.Initialize(own, "AlertOwn", "csX:hostX", "1.0", 3, 2, 1, false);
                 alert.setAccessMethodShared(true);
                 alert.Log(3, "alert own three");
+                // As if 30 s had passed: settings given without the registry stay.
+                object fileLogger = typeof(AlertManagedLogger).GetField("_fileLogFactoryObject", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                fileLogger.GetType().GetProperty("Timer").SetValue(fileLogger, DateTime.MinValue);
                 alert.ResetLogParameters();
                 Assert.Equal(3, alert.GetLogLevel);
                 string ownLog = Setup.Read(Path.Combine(own, "AlertOwn.log"));
@@ -104,6 +109,19 @@ namespace ManagedLogging.Tests
             using (new MutexLock(name, 200, 1))
             {
             }
+
+            // A holder that ends without releasing leaves the lock to the next taker, once.
+            var quitter = new Thread(() => new MutexLock(name));
+            quitter.Start();
+            quitter.Join();
+            using (new MutexLock(name, 200, 1))
+            {
+            }
+            Exception failed = null;
+            var next = new Thread(() => { try { new MutexLock(name, 200, 1).Dispose(); } catch (Exception e) { failed = e; } });
+            next.Start();
+            next.Join();
+            Assert.Null(failed);
         }
 
         class Recorder : BaseAsyncTaskQueue
@@ -140,6 +158,12 @@ namespace ManagedLogging.Tests
             pooled.EnqueueTask("b");
             Setup.WaitFor(() => pooled.Done.Count == 2);
             Assert.All(pooled.Done, d => Assert.Equal(true, d.Item1));
+
+            // Disposing the batching queue stops its flush timer.
+            var batching = new CVLogAsyncTask("Batching");
+            batching.Dispose();
+            var timer = (Timer)typeof(CVLogAsyncTask).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(batching);
+            Assert.Throws<ObjectDisposedException>(() => timer.Change(0, 500));
         }
     }
 }

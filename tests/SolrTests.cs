@@ -86,10 +86,19 @@ namespace ManagedLogging.Tests
                 }
                 Assert.Throws<Exception>(() => csv.PostSolrUrl = "http://127.0.0.1:" + SolrStandIn.FreePort() + "/");
                 csv.Dispose();
+                var keyFirst = new CSVManagedLogger("KeyFirst", s.Folder, 10, 1, 10) { SolrPrimaryKey = "id" };
+                keyFirst.Headers = new List<string> { "Level", "Message" };
+                keyFirst.PostSolrUrl = solr.Url + "solr/logs/update";
+                keyFirst.DisableAsync = true;
+                keyFirst.AddLine(new object[] { 3, "key set first" });
+                keyFirst.DisableAsync = false;
+                keyFirst.Dispose();
 
                 Setup.WaitFor(() => solr.Lines().Count(l => l.StartsWith("Level=") && l.Contains("Message=to ")) == 2);
                 Assert.Contains("POST /solr/logs/update?commit=true", solr.Lines());
                 Assert.Matches("^Level=1\tMessage=to both, quoted\tid=[0-9a-f]{8}(-[0-9a-f]{4}){3}-[0-9a-f]{12}$", solr.Lines().Single(l => l.Contains("Message=to both")));
+                Setup.WaitFor(() => solr.Lines().Any(l => l.Contains("Message=key set first")));
+                Assert.Matches("^Level=3\tMessage=key set first\tid=[0-9a-f]{8}(-[0-9a-f]{4}){3}-[0-9a-f]{12}$", solr.Lines().Single(l => l.Contains("Message=key set first")));
                 string file = Setup.Read(s.InFolder("Push.csv"));
                 Assert.Contains("\"to both, quoted\"", file);
                 Assert.DoesNotContain("to solr only", file);

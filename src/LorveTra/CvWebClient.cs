@@ -28,6 +28,8 @@ namespace LorveTra
                     // Blocks on the async call with .Result, so the caller's thread waits for the
                     // full response.
                     var response = client.SendAsync(request).Result;
+                    // An error status is a failure too: its reason goes to exceptionMsg.
+                    response.EnsureSuccessStatusCode();
                     buffer = response.Content.ReadAsByteArrayAsync().Result;
                 }
                 result = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
@@ -50,9 +52,9 @@ namespace LorveTra
                 {
                     var request = new HttpRequestMessage(HttpMethod.Head, url);
                     var response = client.SendAsync(request).Result;
-                    // A 404 still counts as reachable, since it shows a server answered; pass
-                    // checkOnlyOKStatus has no effect on this check.
-                    return (response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.NotFound);
+                    // With checkOnlyOKStatus false a 404 still counts as reachable, since it shows
+                    // a server answered.
+                    return (response.StatusCode == System.Net.HttpStatusCode.OK || (!checkOnlyOKStatus && response.StatusCode == System.Net.HttpStatusCode.NotFound));
                 }
             }
             catch(Exception)

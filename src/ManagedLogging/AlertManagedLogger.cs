@@ -340,7 +340,7 @@ namespace ManagedLogging
                 {
                     // The console gets only the formatted message, without the job, module or
                     // function tags.
-                    Console.WriteLine(formatString, argList);
+                    Console.WriteLine(FileLogManagedLogger.GetFormattedInputString(formatString, argList));
                 }
             }
         }

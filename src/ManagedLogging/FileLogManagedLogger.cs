@@ -6,6 +6,7 @@ using System.Linq;
 using System.Diagnostics;
 using LorveTra;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace ManagedLogging
 {
@@ -198,8 +199,8 @@ namespace ManagedLogging
                     if (shouldCreate)
                     {
                         // A false createdMutex is treated as failure: it is reported to the event
-                        // log and thrown.
-                        _myMutex = CvMutex.Create(false, _applicationName, out createdMutex, true);
+                        // log and thrown. A created mutex is owned until the release below.
+                        _myMutex = CvMutex.Create(true, _applicationName, out createdMutex, true);
 
                         if (!createdMutex)
                         {
@@ -355,10 +356,12 @@ namespace ManagedLogging
         }
 
         /// <summary>
-        /// Takes explicit settings and opens no registry key, leaving LogLevelKey null.
+        /// Takes explicit settings and opens no registry key, leaving LogLevelKey null. Registry
+        /// refresh is off, so the timer keeps these settings.
         /// </summary>
         internal FileLogManagedLogger(string logFileFolder, string applicationName, int logLevel, int maxLogFiles, int logFileSize, bool useAsync = true, bool shared = true)
         {
+            _registryLogging = false;
             _logLevel = logLevel;
             LogFileName = applicationName;
             ApplicationName = applicationName;
@@ -437,10 +440,10 @@ namespace ManagedLogging
                         // path sets it only when a file was actually moved.
                         bool logFileClosed = true;
                         //close the LogStream
-                        if (_accessMode == FileShare.None)
+                        if (_accessMode == FileShare.None && _fileStreamNoShare != null)
                         {
-                            // The held writer keeps the file open, so it must close before the
-                            // file is renamed or truncated.
+                            // The held writer, once opened, keeps the file open, so it must close
+                            // before the file is renamed or truncated.
                             _fileStreamNoShare.Close();
                         }
 
@@ -493,9 +496,10 @@ namespace ManagedLogging
         }
 
         /// <summary>
-        /// Matches every file whose name starts with the application name, the live .log included.
-        /// It deletes the oldest by last write time until MaxLogFiles remain; for example, 5 files
-        /// with MaxLogFiles 2 loses the 3 oldest. The first failing delete stops the loop.
+        /// Matches the live .log and the archives &lt;app&gt;_&lt;stamp or ticks&gt;, not the files of
+        /// another application whose name starts with this one. It deletes the oldest by last write
+        /// time until MaxLogFiles remain; for example, 5 files with MaxLogFiles 2 loses the 3
+        /// oldest. The first failing delete stops the loop.
         /// </summary>
         private void PruneOlderLogFiles()
         {
@@ -506,6 +510,7 @@ namespace ManagedLogging
 
                 //Order by LastWriteTime - oldest first in the files array
                 FileInfo[] logFiles = directory.GetFiles(logFileNameWithoutExtension + "*")
+                                          .Where(f => IsOwnLogFile(f.Name, LogFileName, _applicationName))
                                           .OrderBy(f => f.LastWriteTime)
                                           .ToArray();
 
@@ -522,6 +527,15 @@ namespace ManagedLogging
             {
                 //don't stop
             }
+        }
+
+        /// <summary>
+        /// True for the live file and for an archive named &lt;prefix&gt;_ and a digit, as rotation
+        /// names them.
+        /// </summary>
+        internal static bool IsOwnLogFile(string name, string liveName, params string[] archivePrefixes)
+        {
+            return name == liveName || archivePrefixes.Any(prefix => Regex.IsMatch(name, "^" + Regex.Escape(prefix) + @"_\d"));
         }
 
         /// <summary>
@@ -827,6 +841,10 @@ namespace ManagedLogging
                 if (disposing && _fileStreamNoShare != null)
                 {
                     _fileStreamNoShare.Dispose();
+                }
+                if (refreshTimer != null)
+                {
+                    refreshTimer.Dispose();
                 }
             }
             _isDisposed = true;

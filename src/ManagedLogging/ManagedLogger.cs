@@ -793,10 +793,11 @@ namespace ManagedLogging
             {
                 fileLogFactoryObject.LogModuleFunction(level, modulename, functionname, jobid,threadid,processid, addedtime, formatString, argList);
             }
-            // The console gets the bare message, with no module, function or job fields.
+            // The console gets the bare message, with no module, function or job fields, formatted
+            // as the file line is, so braces without arguments print as they are.
             if (_console && level <= _consoleLevel)
             {
-                Console.WriteLine(formatString, argList);
+                Console.WriteLine(FileLogManagedLogger.GetFormattedInputString(formatString, argList));
             }
 
         }

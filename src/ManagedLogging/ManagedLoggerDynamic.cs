@@ -16,7 +16,7 @@ namespace ManagedLogging
         private string folderExtension = null;
 
         /// <summary>
-        /// Get a file object. If not initialized, will initialize once only
+        /// Get a file object. If not initialized, will initialize once per Initialize
         /// </summary>
         private FileLogManagedLogger FileLogFactoryObject
         {
@@ -64,6 +64,12 @@ namespace ManagedLogging
             {
                 //this will make sure that the folder extension is reinit again
                 this.initialized = false;
+                // The cached logger is dropped, so LogInternal builds one in the new folder.
+                if (this.fileLogFactoryObject != null)
+                {
+                    this.fileLogFactoryObject.Dispose();
+                    this.fileLogFactoryObject = null;
+                }
                 // A 1 MiB buffer, in place of the base class default of 64.
                 int bufferSize = 1048576;
                 if (string.IsNullOrEmpty(applicationName))

@@ -55,6 +55,7 @@ namespace ManagedLogging
                 {
                     break;
                 }
+                this.mutex.Close();
             }
             while (++currentretryAttempt < retryCount);
 
@@ -75,6 +76,7 @@ namespace ManagedLogging
                 // A mutex must be released on the thread that acquired it, so a using block around
                 // this lock must not cross threads.
                 this.mutex.ReleaseMutex();
+                this.mutex.Close();
                 this.eventReleased = true;
             }
         }
@@ -103,6 +105,11 @@ namespace ManagedLogging
                 this.mutex = Mutex.OpenExisting(sEvName);
                 bmutex = this.mutex.WaitOne(timeout);
             }
+            catch (AbandonedMutexException)
+            {
+                // The last owner ended without releasing it. The wait still took it, once.
+                bmutex = true;
+            }
             catch (Exception)
             {
                 bool bCreated = false;
@@ -112,6 +119,7 @@ namespace ManagedLogging
                 this.mutex = CvMutex.Create(true, sEvName, out bCreated, true);
                 if (!bCreated)
                 {
+                    this.mutex.Close();
                     bmutex = WaitForMutex(mutexName, timeout);
                 }
                 else

@@ -8,7 +8,7 @@ namespace ManagedLogging.csv
 {
     /// <summary>
     /// Holds one CSVManagedLogger per application name behind a process-wide instance. Writes to
-    /// the map take the write lock and re-check the key. Reads do not take the lock.
+    /// the map take the write lock and re-check the key. Reads take the read lock.
     /// </summary>
     public class CSVLogUtil : IDisposable
     {
@@ -18,13 +18,17 @@ namespace ManagedLogging.csv
         string defaultApplicationName = string.Empty;
 
         static CSVLogUtil Instance { get; set; }
+        static readonly object instanceLock = new object();
         public static CSVLogUtil getInstance()
         {
-            // The instance is created on the first call. After DisposeInstance, the next call
-            // creates a fresh one.
-            if (Instance == null)
+            // The instance is created on the first call, under a lock so that concurrent first
+            // callers share it. After DisposeInstance, the next call creates a fresh one.
+            lock (instanceLock)
             {
-                Instance = new CSVLogUtil();
+                if (Instance == null)
+                {
+                    Instance = new CSVLogUtil();
+                }
             }
             return Instance;
         }
@@ -43,7 +47,7 @@ namespace ManagedLogging.csv
                 applicationName = DEFAULT_APPLICATION_NAME;
             }
             // If the name is already registered, nothing changes, including the default name.
-            if (!loggers.ContainsKey(applicationName))
+            if (Registered(applicationName) == null)
             {
                 lockObj.EnterWriteLock();
                 try
@@ -80,7 +84,7 @@ namespace ManagedLogging.csv
             {
                 appName = DEFAULT_APPLICATION_NAME;
             }
-            if (!loggers.ContainsKey(appName))
+            if (Registered(appName) == null)
             {
                 lockObj.EnterWriteLock();
                 try
@@ -120,7 +124,7 @@ namespace ManagedLogging.csv
                 throw new Exception("Logger object is not valid. Either null or application name not set");
             }
             appName = logger.Application;
-            if (!loggers.ContainsKey(appName))
+            if (Registered(appName) == null)
             {
                 lockObj.EnterWriteLock();
                 try
@@ -155,13 +159,31 @@ namespace ManagedLogging.csv
                     appName = DEFAULT_APPLICATION_NAME;
                 }
             }
-            if (!loggers.ContainsKey(appName))
+            if (Registered(appName) == null)
             {
                 // Unknown names are created with the configuration constructor and focus
                 // "Instance001". Constructor exceptions reach the caller.
                 Initialize(appName, string.Empty, false);
             }
-            return loggers[appName];
+            return Registered(appName);
+        }
+
+        /// <summary>
+        /// The logger registered under the name, or null. Read under the read lock, so a
+        /// registration on another thread is never seen half done.
+        /// </summary>
+        private CSVManagedLogger Registered(string appName)
+        {
+            lockObj.EnterReadLock();
+            try
+            {
+                CSVManagedLogger logger;
+                return loggers.TryGetValue(appName, out logger) ? logger : null;
+            }
+            finally
+            {
+                lockObj.ExitReadLock();
+            }
         }
         public CSVManagedLogger getLogger()
         {

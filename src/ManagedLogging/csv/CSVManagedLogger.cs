@@ -132,9 +132,10 @@ namespace ManagedLogging.csv
             }
         }
         /// <summary>
-        /// Appends solrPrimaryKey to the list when it is set and absent. The caller's list itself
-        /// is changed. headersAsString always uses "," and forced '"' quoting, whatever
-        /// CsvDelimiter and CsvQualifier are. It is used only for the Solr post.
+        /// Appends solrPrimaryKey to the list when it is set and absent, and then each posted line
+        /// gets a GUID for it. The caller's list itself is changed. headersAsString always uses ","
+        /// and forced '"' quoting, whatever CsvDelimiter and CsvQualifier are. It is used only for
+        /// the Solr post.
         /// </summary>
         public List<string> Headers
         {
@@ -146,6 +147,7 @@ namespace ManagedLogging.csv
                     if (!string.IsNullOrEmpty(solrPrimaryKey) && !headersField.Contains(solrPrimaryKey))
                     {
                         headersField.Add(solrPrimaryKey);
+                        addGuidToSolrPush = true;
                     }
                     headerExists = true;
                     headersAsString = GetLine(headersField.ToArray(), DEFAULT_DELIMITER, DEFAULT_QUALIFIER, true);
@@ -215,7 +217,7 @@ namespace ManagedLogging.csv
                 enableMultiThreadTask = value;
                 if (csvTask != null)
                 {
-                    csvTask.SetMultiThread = true;
+                    csvTask.SetMultiThread = value;
                 }
             }
         }
@@ -231,8 +233,8 @@ namespace ManagedLogging.csv
             {
                 solrPrimaryKey = value;
                 var headers = Headers;
-                // addGuidToSolrPush is set to true only here, when headers already exist and lack
-                // the key.
+                // addGuidToSolrPush is set to true here, when headers already exist and lack the
+                // key, or by Headers when they are set later.
                 if (!string.IsNullOrEmpty(value) && headers != null && headers.Any() && !headers.Contains(solrPrimaryKey))
                 {
                     headers.Add(value);
@@ -253,7 +255,7 @@ namespace ManagedLogging.csv
 
         /// <summary>
         /// Directory-based constructor. No configuration key is opened, so regKey stays null. A
-        /// refresh therefore resets size, count and level to the defaults. The directory is created
+        /// refresh therefore keeps the size, count and level given here. The directory is created
         /// if missing.
         /// </summary>
         public CSVManagedLogger(string applicationName, string directoryPath, int level, int fileMaxSize, int fileMaxCount, bool ignoreRefresh = true)
@@ -433,10 +435,10 @@ namespace ManagedLogging.csv
                             // Keep fileSize below 2048 so this int product stays positive.
                             if (fileInfo.Length > fileSize * 1024 * 1024)
                             {
-                                // With FileShare.None one stream stays open across writes and is
-                                // closed only here. Otherwise a stream is opened and closed for
-                                // each line.
-                                if (accessMode == FileShare.None)
+                                // With FileShare.None one stream, opened by the first write, stays
+                                // open across writes and is closed only here. Otherwise a stream
+                                // is opened and closed for each line.
+                                if (accessMode == FileShare.None && fileStream != null)
                                 {
                                     fileStream.Close();
                                 }
@@ -455,7 +457,7 @@ namespace ManagedLogging.csv
                                 fileInfo = new FileInfo(filePath);
                                 WriteHeader();
                             }
-                            else if (accessMode != FileShare.None)
+                            else if (accessMode != FileShare.None || fileStream == null || fileStream.BaseStream == null)
                             {
                                 fileStream = new StreamWriter(new FileStream(fileInfo.ToString(), FileMode.Append, FileAccess.Write, FileShare.ReadWrite, buffersize, FileOptions.WriteThrough), encoding);
                             }
@@ -614,10 +616,12 @@ namespace ManagedLogging.csv
             {
                 DirectoryInfo logDirectory = new DirectoryInfo(filePath);
                 string logFilesName = Path.GetFileNameWithoutExtension(fileName);
-                // The pattern also matches the live file, so it counts toward maxFileCount. Sorted
-                // oldest first: with 13 matches and a limit of 10, the first 3 are deleted.
-                var toBeDeletedFiles = logDirectory.GetFiles(logFilesName + "*").OrderBy(p =>
-                           p.CreationTime).ToArray();
+                // The live file and this logger's archives of both kinds match, not another
+                // logger's files, and the live file counts toward maxFileCount. Sorted oldest
+                // first: with 13 matches and a limit of 10, the first 3 are deleted.
+                var toBeDeletedFiles = logDirectory.GetFiles(logFilesName + "*")
+                           .Where(p => FileLogManagedLogger.IsOwnLogFile(p.Name, fileName, logFilesName, fileName))
+                           .OrderBy(p => p.CreationTime).ToArray();
                 int logFileCounter = toBeDeletedFiles.Length;
                 if (logFileCounter > maxFileCount)
                 {
@@ -649,8 +653,9 @@ namespace ManagedLogging.csv
             {
                 DirectoryInfo logDirectory = new DirectoryInfo(logFiledir);
                 string logFilesName = System.IO.Path.GetFileNameWithoutExtension(fileName) + "*";
-                var toBeDeletedFiles = logDirectory.GetFiles(logFilesName).OrderBy(p =>
-                           p.CreationTime).ToArray();
+                var toBeDeletedFiles = logDirectory.GetFiles(logFilesName)
+                           .Where(p => FileLogManagedLogger.IsOwnLogFile(p.Name, fileName, Path.GetFileNameWithoutExtension(fileName), fileName))
+                           .OrderBy(p => p.CreationTime).ToArray();
                 int logFileCounter = toBeDeletedFiles.Length;
                 if (logFileCounter > maxFileCount)
                 {
@@ -687,7 +692,7 @@ namespace ManagedLogging.csv
         /// <returns></returns>
         private int helperGetLogFileSize()
         {
-            int maxfilesz = DEFAULT_FILE_SIZE;
+            int maxfilesz = fileSize;
             if (regKey != null)
             {
                 // Value name is <application>_CSV_MAXLOGFILESIZE, for example
@@ -706,7 +711,7 @@ namespace ManagedLogging.csv
         /// <returns></returns>
         private int helperGetLogFileNumbers()
         {
-            int maxfilebkups = DEFAULT_MAX_FILE_COUNT;
+            int maxfilebkups = maxFileCount;
             if (regKey != null)
             {
                 // Value name is <application>_CSV_MAXLOGFILEBACKUPS. A missing key or non-numeric
@@ -724,7 +729,7 @@ namespace ManagedLogging.csv
         /// </summary>
         private int helperGetLogLevel()
         {
-            int debuglvl = DEFAULT_LOG_LEVEL;
+            int debuglvl = logLevel;
             if (regKey != null)
             {
                 // Value name is <application>_CSV_DEBUGLEVEL. A missing key or non-numeric value
@@ -805,7 +810,7 @@ string exceptionMsg)
         }
         ~CSVManagedLogger()
         {
-            this.Dispose();
+            this.Dispose(false);
         }
     }
 

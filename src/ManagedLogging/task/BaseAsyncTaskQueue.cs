@@ -30,6 +30,11 @@ namespace ManagedLogging.task
         private long referenceCount = 0;
         private string threadName = string.Empty;
         private bool setMultiThread = false;
+        /// <summary>
+        /// Set under lockObj by a worker that has decided to exit, so the next enqueue starts a
+        /// new one even while the old thread is still alive.
+        /// </summary>
+        private bool workerExiting = false;
         public BaseAsyncTaskQueue(string threadName)
         {
             this.threadName = threadName;
@@ -50,7 +55,7 @@ namespace ManagedLogging.task
                     waitHandler.Set();
 
                     //start the thread.
-                    if ((workerThread == null) || (!workerThread.IsAlive))
+                    if ((workerThread == null) || (!workerThread.IsAlive) || workerExiting)
                     {
                         startthread();
                     }
@@ -89,7 +94,16 @@ namespace ManagedLogging.task
                          * */
                         if ((Interlocked.Read(ref referenceCount) == 0) && (!waitHandler.WaitOne(5000)))
                         {
-                            break;
+                            // Decided under the producers' lock: a task queued after the wait
+                            // timed out is either taken here or starts a new worker.
+                            lock (lockObj)
+                            {
+                                if (tasksQ.Count == 0)
+                                {
+                                    workerExiting = true;
+                                    break;
+                                }
+                            }
                         }
                     }
                     else if (setMultiThread)
@@ -135,8 +149,9 @@ namespace ManagedLogging.task
         {
             try
             {
-                if ((workerThread == null) || (!workerThread.IsAlive))
+                if ((workerThread == null) || (!workerThread.IsAlive) || workerExiting)
                 {
+                    workerExiting = false;
                     workerThread = new Thread(new ThreadStart(this.DoWork));
                     workerThread.Name = threadName;
                     /* Do not keep the the thread as Background thread.

@@ -81,7 +81,9 @@ namespace ManagedLogging.task
         }
         protected override void customDispose()
         {
-            // Writes whatever is still buffered, so lines queued since the last tick are not lost.
+            // Stops the timer, then writes whatever is still buffered, so lines queued since the
+            // last tick are not lost.
+            _timer.Dispose();
             FlushToFile(GetAndClearStringBuilder());
         }
 
@@ -95,8 +97,12 @@ namespace ManagedLogging.task
                 try
                 {
                     _isFlushUnderProgress = true;
-                    msg = GetAndClearStringBuilder();
-                    FlushToFile(msg);
+                    // Under the producers' lock, so it never runs alongside a size-based flush.
+                    lock (_lockObj)
+                    {
+                        msg = GetAndClearStringBuilder();
+                        FlushToFile(msg);
+                    }
                 }
                 catch (Exception ex)
                 {
